@@ -29,6 +29,7 @@ public partial class Main : VBoxContainer
 
     [Export] string windowsBranch;
     [Export] string linuxBranch;
+    [Export] string apiUrl = "https://itch.io/api/1";
 
     int downloadProgress = 0;
 
@@ -155,7 +156,7 @@ public partial class Main : VBoxContainer
     long checkLatestVersion()
     {// Returns -1 if device could not connect to server.
 
-        string url = $"https://itch.io/api/1/x/wharf/latest?game_id={GAME_ID}&channel_name=" + getChannel();
+        string url = $"{apiUrl}/x/wharf/latest?game_id={GAME_ID}&channel_name=" + getChannel();
 
         using var client = new HttpClient();
         
@@ -382,7 +383,7 @@ public partial class Main : VBoxContainer
             try
             {
                 // Step 1 - Call uploads to find the upload_id matching this channel
-                string uploadsUrl = $"https://itch.io/api/1/{apiKey}/game/{GAME_ID}/uploads";
+                string uploadsUrl = $"{apiUrl}/{apiKey}/game/{GAME_ID}/uploads";
                 string uploadsJson = await httpClient.GetStringAsync(uploadsUrl);
 
                 using (JsonDocument uploadsDoc = JsonDocument.Parse(uploadsJson))
@@ -405,7 +406,7 @@ public partial class Main : VBoxContainer
                 }
 
                 // Step 2 - Call upload/{upload_id}/download to get the real download URL
-                string downloadUrl2 = $"https://itch.io/api/1/{apiKey}/upload/{buildId}/download";
+                string downloadUrl2 = $"{apiUrl}/{apiKey}/upload/{buildId}/download";
                 string builds2 = await httpClient.GetStringAsync(downloadUrl2);
 
                 using (JsonDocument buildDoc = JsonDocument.Parse(builds2))
