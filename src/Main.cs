@@ -154,7 +154,7 @@ public partial class Main : VBoxContainer
     }
 
     long checkLatestVersion()
-    {// Returns -1 if device could not connect to server.
+    {// Returns -1 if device could not connect to server or could not read its reply.
 
         string url = $"{apiUrl}/x/wharf/latest?game_id={GAME_ID}&channel_name=" + getChannel();
 
@@ -177,12 +177,11 @@ public partial class Main : VBoxContainer
 
 
             // The service reports "latest" as a JSON string, so it is parsed rather than read as a
-            // number; a missing property or non-numeric text throws an exception that the
-            // HttpRequestException handler does not catch.
+            // number; a missing property or non-numeric text throws and is caught below.
             return long.Parse(latestVersion.GetString());
 
         }
-        catch (HttpRequestException e)
+        catch (Exception e)
         {
             GD.Print("Request error: " + e.Message);
             return -1;
@@ -311,11 +310,36 @@ public partial class Main : VBoxContainer
 
         noticeLabel.Text = "Unpacking download...";
 
-        // Passing true overwrites existing files, so new builds unpack over the old install
-        // instead of failing on clashes.
-        ZipFile.ExtractToDirectory(getTempZipPath(), getGamePath(), true);
+        try
+        {
+            // Passing true overwrites existing files, so new builds unpack over the old install
+            // instead of failing on clashes.
+            ZipFile.ExtractToDirectory(getTempZipPath(), getGamePath(), true);
+        }
+        catch (Exception e)
+        {
+            GD.PushError("Error in unpacking the download.");
+            GD.Print(e);
+            noticeLabel.Text = "Unpacking failed.";
 
-        File.Delete(getTempZipPath());
+            launchButton.Disabled = false;
+
+            foreach (var node in GetTree().GetNodesInGroup("update_buttons"))
+            {
+                if (node is UpdateButton b)
+                {
+                    b.Disabled = b.previousState;
+                }
+            }
+            updateButton.Disabled = false;
+            checkUpdateButton.Disabled = false;
+
+            return;
+        }
+        finally
+        {
+            File.Delete(getTempZipPath());
+        }
 
 
         // The version is recorded only after extraction succeeds, so a failed unpack leaves the
@@ -429,55 +453,65 @@ public partial class Main : VBoxContainer
 
 
 
-        HttpClient client = new HttpClient(new HttpClientHandler());
+        using HttpClient client = new HttpClient(new HttpClientHandler());
         client.DefaultRequestVersion = System.Net.HttpVersion.Version20;
         client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
 
 
-        // ResponseHeadersRead lets the body stream to disk as it arrives instead of buffering the
-        // whole archive in memory.
-        using (HttpResponseMessage response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
+        try
         {
-            response.EnsureSuccessStatusCode();
-
-            long? totalBytes = response.Content.Headers.ContentLength;
-            // Without a Content-Length header the bar stays at 0 for the whole download.
-            bool canReportProgress = totalBytes != null;
-
-            using (Stream inputStream = await response.Content.ReadAsStreamAsync())
-            using (Stream outputStream = new FileStream(getTempZipPath(), FileMode.Create, System.IO.FileAccess.Write, FileShare.None, 8192, useAsync: true))
+            // ResponseHeadersRead lets the body stream to disk as it arrives instead of buffering the
+            // whole archive in memory.
+            using (HttpResponseMessage response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
+                response.EnsureSuccessStatusCode();
 
-                long totalRead = 0;
+                long? totalBytes = response.Content.Headers.ContentLength;
+                // Without a Content-Length header the bar stays at 0 for the whole download.
+                bool canReportProgress = totalBytes != null;
 
-                byte[] buffer = new byte[1024 * 1024]; // 1 MB
-                int bytesRead;
-
-                noticeLabel.Text = "Downloading update...";
-
-                DateTime lastProgress = DateTime.UtcNow;
-
-                while ((bytesRead = await inputStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                using (Stream inputStream = await response.Content.ReadAsStreamAsync())
+                using (Stream outputStream = new FileStream(getTempZipPath(), FileMode.Create, System.IO.FileAccess.Write, FileShare.None, 8192, useAsync: true))
                 {
-                    await outputStream.WriteAsync(buffer, 0, bytesRead);
 
-                    totalRead += bytesRead;
+                    long totalRead = 0;
 
-                    if (canReportProgress)
+                    byte[] buffer = new byte[1024 * 1024]; // 1 MB
+                    int bytesRead;
+
+                    noticeLabel.Text = "Downloading update...";
+
+                    DateTime lastProgress = DateTime.UtcNow;
+
+                    while ((bytesRead = await inputStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                     {
-                        // The bar is updated at most every 500 ms, so a fast download may finish
-                        // before it ever moves.
-                        if ((DateTime.UtcNow - lastProgress).TotalMilliseconds > 500)
+                        await outputStream.WriteAsync(buffer, 0, bytesRead);
+
+                        totalRead += bytesRead;
+
+                        if (canReportProgress)
                         {
-                            reportProgress(totalRead, totalBytes.Value); 
-                            lastProgress = DateTime.UtcNow;
+                            // The bar is updated at most every 500 ms, so a fast download may finish
+                            // before it ever moves.
+                            if ((DateTime.UtcNow - lastProgress).TotalMilliseconds > 500)
+                            {
+                                reportProgress(totalRead, totalBytes.Value); 
+                                lastProgress = DateTime.UtcNow;
+                            }
                         }
                     }
                 }
+                // The bar is hidden only on success; on a failed lookup or download it stays visible.
+                hideProgress();
+                return true;
             }
-            // The bar is hidden only on success; on a failed lookup it stays visible.
-            hideProgress();
-            return true;
+        }
+        catch (Exception e)
+        {
+            GD.PushError("Error in downloading the update.");
+            GD.Print(e);
+            File.Delete(getTempZipPath());
+            return false;
         }
 
     }

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Godot;
 using Xunit;
 
@@ -36,6 +38,9 @@ public class LauncherTests : IDisposable
         Assert.False(Scene.Get<Button>(tree, "LaunchButton").Visible);
         Assert.False(Scene.Get<ProgressBar>(tree, "DownloadBar").Visible);
         Assert.Equal("Could not find new version online.", Notice(tree));
+
+        using HttpListener server = Serve("{}", out string apiUrl);
+        Assert.Equal("Could not find new version online.", Notice(Scene.Start(apiUrl)));
     }
 
     [Fact]
@@ -98,12 +103,14 @@ public class LauncherTests : IDisposable
         Assert.False(Scene.Get<Button>(tree, "UpdateButton").Disabled);
     }
 
-    [Fact]
-    public void UpdateRefusedByTheStoreInstallsNothing()
+    [Theory]
+    [InlineData("ANOTHER_KEY", "linux/3")]
+    [InlineData("YOUR_API_KEY", "linux")] // the download itself answers 404
+    public void UpdateRefusedByTheStoreInstallsNothing(string apiKey, string folder)
     {
         string builds = Path.Combine(home, "builds");
-        AddBuild(builds, 3);
-        using Store store = StartStore("ANOTHER_KEY", builds, out string apiUrl);
+        Directory.CreateDirectory(Path.Combine(builds, folder));
+        using Store store = StartStore(apiKey, builds, out string apiUrl);
         SceneTree tree = Scene.Start(apiUrl);
 
         Scene.Click(tree, "UpdateButton");
@@ -113,6 +120,19 @@ public class LauncherTests : IDisposable
             Assert.False(Scene.Get<Button>(tree, name).Disabled);
         }
         Assert.False(Directory.Exists(game));
+        Assert.False(File.Exists(Path.Combine(user, "launcher_data-linux")));
+    }
+
+    [Fact]
+    public void UpdateWithACorruptArchiveInstallsNothing()
+    {
+        using HttpListener server = Serve("{\"latest\":\"3\",\"uploads\":[{\"channel_name\":\"linux\",\"build\":{\"upload_id\":1}}],\"url\":\"URL\"}", out string apiUrl);
+        SceneTree tree = Scene.Start(apiUrl);
+
+        Scene.Click(tree, "UpdateButton");
+        Assert.Equal("Unpacking failed.", Notice(tree));
+        Assert.False(Scene.Get<Button>(tree, "UpdateButton").Disabled);
+        Assert.False(File.Exists(Path.Combine(user, "temp.zip")));
         Assert.False(File.Exists(Path.Combine(user, "launcher_data-linux")));
     }
 
@@ -164,6 +184,26 @@ public class LauncherTests : IDisposable
     static string ClosedStore()
     {
         return $"http://127.0.0.1:{FreePort()}/api/1";
+    }
+
+    // Answers every request with the body, where URL stands for the server's own address.
+    static HttpListener Serve(string body, out string apiUrl)
+    {
+        var listener = new HttpListener();
+        apiUrl = $"http://127.0.0.1:{FreePort()}/api/1";
+        listener.Prefixes.Add(apiUrl.Replace("api/1", ""));
+        listener.Start();
+        byte[] bytes = Encoding.UTF8.GetBytes(body.Replace("URL", apiUrl));
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerResponse response = (await listener.GetContextAsync()).Response;
+                response.OutputStream.Write(bytes);
+                response.Close();
+            }
+        });
+        return listener;
     }
 
     static Store StartStore(string apiKey, string builds, out string apiUrl)
