@@ -17,7 +17,7 @@ public partial class Main : VBoxContainer
     const string LINUX_GAME_EXECUTABLE = "/DayBeforeHeaven.x86_64";
     const string WINDOWS_CONSOLE_EXECUTABLE = "/DayBeforeHeaven.console.exe";
     const string LINUX_CONSOLE_EXECUTABLE = "/DayBeforeHeaven.sh";
-    const string LAUNCER_DATA_FILE = "user://launcher_data";
+    const string LAUNCHER_DATA_FILE = "user://launcher_data";
 
     const string GAME_ID = "YOUR_ITCH_GAME_ID";
     Button launchButton;
@@ -528,6 +528,6 @@ public partial class Main : VBoxContainer
 
     string getLauncherDataFilePath()
     {
-        return LAUNCER_DATA_FILE + "-" + getChannel();
+        return LAUNCHER_DATA_FILE + "-" + getChannel();
     }
 }
