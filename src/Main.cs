@@ -169,10 +169,10 @@ public partial class Main : VBoxContainer
 
             string json = response.Content.ReadAsStringAsync().Result;
 
-            using JsonDocument client_result = JsonDocument.Parse(json);
+            using JsonDocument latestDoc = JsonDocument.Parse(json);
 
             
-            JsonElement latestVersion = client_result.RootElement.GetProperty("latest");
+            JsonElement latestVersion = latestDoc.RootElement.GetProperty("latest");
 
 
 
@@ -392,7 +392,7 @@ public partial class Main : VBoxContainer
 
         string channel = getChannel();
 
-        string buildId = null;
+        string uploadId = null;
         string downloadUrl = null;
 
         HttpClientHandler handler = new HttpClientHandler();
@@ -423,19 +423,19 @@ public partial class Main : VBoxContainer
                             // GetRawText keeps the JSON number as written, so an upload_id of
                             // 12345 becomes the text "12345" for the download URL; only the first
                             // upload whose channel_name equals this platform's channel is used.
-                            buildId = upload.GetProperty("build").GetProperty("upload_id").GetRawText();
+                            uploadId = upload.GetProperty("build").GetProperty("upload_id").GetRawText();
                             break;
                         }
                     }
                 }
 
                 // Step 2 - Call upload/{upload_id}/download to get the real download URL
-                string downloadUrl2 = $"{apiUrl}/{apiKey}/upload/{buildId}/download";
-                string builds2 = await httpClient.GetStringAsync(downloadUrl2);
+                string uploadDownloadUrl = $"{apiUrl}/{apiKey}/upload/{uploadId}/download";
+                string downloadJson = await httpClient.GetStringAsync(uploadDownloadUrl);
 
-                using (JsonDocument buildDoc = JsonDocument.Parse(builds2))
+                using (JsonDocument downloadDoc = JsonDocument.Parse(downloadJson))
                 {
-                    downloadUrl = buildDoc.RootElement.GetProperty("url").GetString();
+                    downloadUrl = downloadDoc.RootElement.GetProperty("url").GetString();
                 }
 
 
