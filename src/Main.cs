@@ -75,7 +75,7 @@ public partial class Main : VBoxContainer
     void checkLocalExists()
     {
         // The launch button is shown only when both the executable and a recorded version exist.
-        launchButton.Visible = !(checkOwnVersion() == -1);
+        launchButton.Visible = checkOwnVersion() != -1;
     }
 
     void checkForUpdates()
@@ -395,14 +395,12 @@ public partial class Main : VBoxContainer
         string uploadId = null;
         string downloadUrl = null;
 
-        HttpClientHandler handler = new HttpClientHandler();
-
-        using (HttpClient httpClient = new HttpClient(handler))
+        using (HttpClient httpClient = new HttpClient())
         {
 
             // The lookup requests are pinned to HTTP/1.1 exactly, while the file download below
             // allows HTTP/2 with fallback.
-            httpClient.DefaultRequestVersion = new Version(1, 1);
+            httpClient.DefaultRequestVersion = System.Net.HttpVersion.Version11;
             httpClient.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionExact;
             try
             {
@@ -444,7 +442,7 @@ public partial class Main : VBoxContainer
             }
             catch (Exception e)
             {
-                GD.PushError($"Error in obtaining download link.");
+                GD.PushError("Error in obtaining download link.");
                 GD.Print(e);
                 return false;
             }
@@ -453,7 +451,7 @@ public partial class Main : VBoxContainer
 
 
 
-        using HttpClient client = new HttpClient(new HttpClientHandler());
+        using HttpClient client = new HttpClient();
         client.DefaultRequestVersion = System.Net.HttpVersion.Version20;
         client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
 
